@@ -1,0 +1,16 @@
+using System.IO;
+using System.Security.Principal;
+using System.Windows.Forms;
+
+namespace Welraro.SoftManager
+{
+    /// <summary>
+    /// Kinds of items left behind after a program is uninstalled.
+    /// </summary>
+    public enum LeftoverKind { Folder, File, RegistryKey, UninstallEntry, StartupItem }
+
+    /// <summary>
+    /// Kinds of browser add-ons and suspicious programs.
+    /// </summary>
+    public enum PluginKind { BrowserExtension, Bho, Toolbar, SuspiciousProgram }
+}
