@@ -4,6 +4,7 @@ using System.Drawing;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
+using Welraro.Interop;
 
 namespace Welraro.SoftManager
 {

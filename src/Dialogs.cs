@@ -4,6 +4,7 @@ using System.Drawing;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
+using Welraro.Interop;
 
 namespace Welraro.SoftManager
 {
@@ -359,6 +360,103 @@ namespace Welraro.SoftManager
                 dlg.ShowDialog(owner);
                 return dlg._result == 1;
             }
+        }
+    }
+
+    /// <summary>卸载后的残留列表：默认全部选中，可删除选中项或保留。</summary>
+    public class LeftoverDialog : DialogBase
+    {
+        private readonly string _title;
+        private readonly List<LeftoverItem> _items;
+        private readonly DataListView _list;
+        private readonly FlatButton _delete;
+
+        public LeftoverDialog(string title, List<LeftoverItem> items)
+        {
+            _title = title;
+            _items = items;
+            Text = "卸载残留";
+            int pad = Theme.S(26);
+            ClientSize = new Size(Theme.S(680), Theme.S(440));
+
+            _list = new DataListView();
+            _list.SetRowHeight(Theme.S(30));
+            _list.Columns.Add("类型", Theme.S(86));
+            _list.Columns.Add("项目", Theme.S(170));
+            _list.Columns.Add("位置", Theme.S(360));
+            _list.SetBounds(pad, Theme.S(112), ClientSize.Width - pad * 2, Theme.S(250));
+            foreach (LeftoverItem item in items)
+            {
+                ListViewItem row = new ListViewItem(item.KindText);
+                row.SubItems.Add(Ui.Trim(item.Title, 120));
+                row.SubItems.Add(Ui.Trim(item.Path, 240));
+                row.ToolTipText = item.Detail + Environment.NewLine + item.Path;
+                row.Tag = item;
+                row.Selected = true;
+                _list.Items.Add(row);
+            }
+            _list.SelectedIndexChanged += delegate { _delete.Enabled = _list.SelectedItems.Count > 0; };
+            Controls.Add(_list);
+
+            int btnY = ClientSize.Height - Theme.S(20) - Theme.S(36);
+            _delete = new FlatButton();
+            _delete.Text = "删除选中";
+            _delete.GlyphId = "trash-small";
+            _delete.Kind = ButtonKind.Danger;
+            _delete.SetBounds(ClientSize.Width - pad - Theme.S(120), btnY, Theme.S(120), Theme.S(36));
+            _delete.Click += delegate { DeleteSelected(); };
+            Controls.Add(_delete);
+
+            FlatButton keep = new FlatButton();
+            keep.Text = "保留";
+            keep.Kind = ButtonKind.Secondary;
+            keep.SetBounds(_delete.Left - Theme.S(10) - Theme.S(92), btnY, Theme.S(92), Theme.S(36));
+            keep.Click += delegate { Close(); };
+            Controls.Add(keep);
+
+            KeyDown += delegate(object sender, KeyEventArgs e) { if (e.KeyCode == Keys.Escape) Close(); };
+        }
+
+        public static void ShowFor(IWin32Window owner, string title, List<LeftoverItem> items)
+        {
+            using (LeftoverDialog dlg = new LeftoverDialog(title, items))
+                dlg.ShowDialog(owner);
+        }
+
+        private void DeleteSelected()
+        {
+            int ok = 0;
+            List<string> failed = new List<string>();
+            Cursor = Cursors.WaitCursor;
+            foreach (ListViewItem row in _list.SelectedItems)
+            {
+                LeftoverItem item = (LeftoverItem)row.Tag;
+                string message;
+                if (LeftoverScanner.Delete(item, out message)) ok++;
+                else failed.Add(item.Title + "：" + message);
+            }
+            Cursor = Cursors.Default;
+            if (failed.Count > 0)
+                AppDialog.Show(this, "部分残留未能删除", "已删除 " + ok + " 项，" + failed.Count + " 项失败：", DialogIcon.Warning,
+                    new string[] { "知道了" }, 0, failed, null);
+            else
+                AppDialog.Success(this, "清理完成", "已删除 " + ok + " 项残留。");
+            Close();
+        }
+
+        protected override void OnPaint(PaintEventArgs e)
+        {
+            base.OnPaint(e);
+            Graphics g = e.Graphics;
+            int pad = Theme.S(26);
+            RectangleF icon = new RectangleF(pad, pad, Theme.S(40), Theme.S(40));
+            Theme.FillRound(g, icon, icon.Width / 2f, Theme.WarnSoft);
+            Glyph.Draw(g, "sparkle", new RectangleF(icon.X + Theme.S(11), icon.Y + Theme.S(11), Theme.S(18), Theme.S(18)), Theme.Warn, Theme.SF(1.9f));
+            Theme.Text(g, "发现卸载残留", Theme.F(12.5f, FontStyle.Bold), Theme.Ink,
+                new Rectangle((int)icon.Right + Theme.S(14), (int)icon.Y + Theme.S(4), Width - (int)icon.Right - pad * 2, Theme.S(28)));
+            Theme.Text(g, "「" + _title + "」卸载后仍留有 " + _items.Count + " 项，选中的项目将被永久删除。", Theme.F(10f), Theme.Muted,
+                new Rectangle(pad, Theme.S(78), Width - pad * 2, Theme.S(24)));
+            Theme.StrokeRound(g, new Rectangle(_list.Left - 1, _list.Top - 1, _list.Width + 2, _list.Height + 2), Theme.S(4), Theme.Border);
         }
     }
 }

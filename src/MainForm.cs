@@ -140,6 +140,9 @@ namespace Welraro.SoftManager
             };
 
             SetStyle(ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true);
+            // Not every host sends a resize when the window is first shown, so the chrome is laid
+            // out once here for the initial size.
+            LayoutChrome();
         }
 
         public void SetStatus(string left, string right, Color dot)

@@ -7,6 +7,7 @@ using System.Linq;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
+using Welraro.Interop;
 
 namespace Welraro.SoftManager {
 public class AppxRepository

@@ -4,6 +4,7 @@ using System.IO;
 using System.Text;
 using System.Text.RegularExpressions;
 using Microsoft.Win32;
+using Welraro.Interop;
 
 namespace Welraro.SoftManager
 {

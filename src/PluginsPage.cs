@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
+using Welraro.Interop;
 
 namespace Welraro.SoftManager
 {
@@ -261,7 +262,7 @@ namespace Welraro.SoftManager
             {
                 switch (_filterKey)
                 {
-                    case "extension": if (entry.Kind != PluginKind.Extension) return false; break;
+                    case "extension": if (entry.Kind != PluginKind.BrowserExtension) return false; break;
                     case "bho": if (entry.Kind != PluginKind.Bho) return false; break;
                     case "toolbar": if (entry.Kind != PluginKind.Toolbar) return false; break;
                     case "program": if (entry.Kind != PluginKind.SuspiciousProgram) return false; break;
@@ -369,7 +370,7 @@ namespace Welraro.SoftManager
             string message;
             switch (entry.Kind)
             {
-                case PluginKind.Extension:
+                case PluginKind.BrowserExtension:
                     // Extensions have files deleted, while every other kind only loses its
                     // registry record.
                     message = "将删除浏览器扩展「" + entry.Name + "」的文件。\r\n\r\n请先关闭对应的浏览器，否则删除可能失败或扩展被自动恢复。\r\n删除后可在浏览器扩展商店重新安装。";
