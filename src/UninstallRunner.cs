@@ -60,10 +60,11 @@ namespace Welraro.SoftManager
             // An unparsable path throws here and leaves file empty, so it falls through to
             // unsupported.
             try { file = Path.GetFileName(exe).ToLowerInvariant(); } catch { }
-            // Matches unins000.exe and similar names by prefix.
-            if (file.StartsWith("unins")) return cmd + " /VERYSILENT /SUPPRESSMSGBOXES /NORESTART /SP-";
             if (file == "uninstall.exe" || file == "uninst.exe" || file == "uninst000.exe" ||
                 file == "uninst1.exe") return cmd + " /S";
+            // Matches unins000.exe and similar names by prefix, after the exact names above that
+            // share it.
+            if (file.StartsWith("unins")) return cmd + " /VERYSILENT /SUPPRESSMSGBOXES /NORESTART /SP-";
             if (file == "update.exe") return cmd + " --uninstall";
             if (file.IndexOf("nsis", StringComparison.OrdinalIgnoreCase) >= 0) return cmd + " /S";
             // Reached only when silent was requested and no quiet form could be built.
