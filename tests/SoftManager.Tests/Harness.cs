@@ -88,7 +88,8 @@ namespace SoftManager.Tests
         {
             MainForm form = new MainForm(page);
             form.Show();
-            Pump(() => form.Programs.IsLoaded);
+            // Both scans report back through the window, so it must outlive them.
+            Pump(() => form.Programs.IsLoaded && form.Apps.IsLoaded);
             Application.DoEvents();
             return form;
         }
