@@ -44,7 +44,7 @@ function Get-AppxPackage {
 function Remove-AppxPackage {
     [CmdletBinding()]
     param([Parameter(Mandatory = $true)] [string] $Package, [switch] $AllUsers)
-    $found = Read-PackageList | Where-Object { $_.PackageFullName -eq $Package }
+    $found = Read-PackageList | Where-Object { $_.PackageFullName -eq $Package } | Select-Object -First 1
     if (-not $found) { Write-Error "Deployment failed with HRESULT: 0x80073CF1, Package was not found."; return }
     if ($found.NonRemovable) { Write-Error "Deployment failed with HRESULT: 0x80073CFA, Removal failed. $Package is part of Windows and cannot be uninstalled on a per-user basis."; return }
     Write-PackageList $Package ''
@@ -60,7 +60,7 @@ function Remove-AppxProvisionedPackage {
     [CmdletBinding()]
     param([switch] $Online, [Parameter(Mandatory = $true, ValueFromPipelineByPropertyName = $true)] [string] $PackageName)
     process {
-        $found = Read-PackageList | Where-Object { $_.PackageFullName -eq $PackageName -and $_.Provisioned }
+        $found = Read-PackageList | Where-Object { $_.PackageFullName -eq $PackageName -and $_.Provisioned } | Select-Object -First 1
         if (-not $found) { Write-Error "The package $PackageName is not provisioned."; return }
         Write-PackageList $PackageName ($found.Line -replace '\s*\bprovisioned\b', '')
     }

@@ -108,6 +108,16 @@ namespace SoftManager.Tests
             return All(parent).OfType<T>().First();
         }
 
+        /// <summary>Selects the row with this first-column text, as a click would.</summary>
+        public static ListViewItem Select(DataListView list, string text)
+        {
+            ListViewItem row = list.Items.Cast<ListViewItem>().First(i => i.Text == text);
+            list.SelectedItems.Clear();
+            row.Selected = true;
+            Application.DoEvents();
+            return row;
+        }
+
         public static FlatButton Button(Control parent, string text)
         {
             return All(parent).OfType<FlatButton>().First(b => b.Text == text && b.Visible);

@@ -39,14 +39,6 @@ namespace SoftManager.Tests
             }
         }
 
-        private static ListViewItem Row(DataListView list, string name)
-        {
-            ListViewItem row = list.Items.Cast<ListViewItem>().First(i => i.Text == name);
-            row.Selected = true;
-            Application.DoEvents();
-            return row;
-        }
-
         [Fact]
         public void UninstallRunsTheUninstallerThenDeletesWhatItLeft()
         {
@@ -62,7 +54,7 @@ namespace SoftManager.Tests
             Harness.SetValue(RegistryHive.CurrentUser, @"Software\Foo Soft\Foo", "Theme", "dark");
             using (MainForm form = Harness.Open("uninstall"))
             {
-                Row(Harness.Find<DataListView>(form.ActivePage), "Foo");
+                Harness.Select(Harness.Find<DataListView>(form.ActivePage), "Foo");
                 Harness.Find<CheckLine>(form.ActivePage).Checked = true;
                 List<string> seen = Harness.Answer("开始卸载", "删除选中", "知道了");
                 Harness.Button(form.ActivePage, "卸载").PerformClick();
@@ -111,7 +103,7 @@ namespace SoftManager.Tests
             using (MainForm form = Harness.Open("uninstall"))
             {
                 DataListView list = Harness.Find<DataListView>(form.ActivePage);
-                Row(list, "Baz");
+                Harness.Select(list, "Baz");
                 List<string> seen = Harness.Answer("条目和目录", "知道了");
                 Harness.Click(list.ContextMenuStrip, "强制移除注册表条目…");
                 Assert.StartsWith("已移除|", seen.Last());
@@ -119,7 +111,7 @@ namespace SoftManager.Tests
                 Assert.False(Harness.KeyExists(RegistryHive.CurrentUser, Harness.UninstallPath + @"\baz"));
 
                 Harness.Pump(() => !form.Programs.IsLoading && list.Items.Count == 1);
-                Row(list, "Profile App");
+                Harness.Select(list, "Profile App");
                 seen = Harness.Answer("条目和目录", "知道了");
                 Harness.Click(list.ContextMenuStrip, "强制移除注册表条目…");
                 Assert.Equal("移除未完全成功|安装目录被判定为系统目录，已跳过删除。", seen.Last());
