@@ -30,9 +30,11 @@ namespace SoftManager.Tests
                 using (RegistryKey root = RegistryKey.OpenBaseKey(hive, RegistryView.Default))
                     root.DeleteSubKeyTree("SOFTWARE", false);
             }
-            string desktop = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
-            if (Directory.Exists(desktop)) Directory.Delete(desktop, true);
-            Directory.CreateDirectory(desktop);
+            foreach (string folder in new[] { Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), Sys.AppDataLocal, Sys.AppDataRoaming })
+            {
+                if (Directory.Exists(folder)) Directory.Delete(folder, true);
+                Directory.CreateDirectory(folder);
+            }
             string scratch = Path.Combine(Path.GetTempPath(), "softmanager-test-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(scratch);
             return scratch;
