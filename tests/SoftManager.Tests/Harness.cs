@@ -74,6 +74,19 @@ namespace SoftManager.Tests
             return path;
         }
 
+        /// <summary>
+        /// Puts a program of this name first on PATH that records each call's arguments, one line a
+        /// call, in the returned file, in place of the stand-in in stubs/ that only prints them.
+        /// </summary>
+        public static string Recorder(string scratch, string name)
+        {
+            string bin = Path.Combine(scratch, "bin");
+            string log = Path.Combine(scratch, name + ".log");
+            Script(Path.Combine(bin, name), "echo \"$*\" >> \"" + log + "\"");
+            Environment.SetEnvironmentVariable("PATH", bin + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+            return log;
+        }
+
         /// <summary>Runs the message loop until the condition holds; fails after the timeout.</summary>
         public static void Pump(Func<bool> until, int timeoutMs = 20000)
         {

@@ -107,7 +107,7 @@ namespace SoftManager.Tests
         [Fact]
         public void PageFiltersDeletesAndSendsSuspiciousProgramsToTheUninstallList()
         {
-            Harness.Reset();
+            string explorer = Harness.Recorder(Harness.Reset(), "explorer.exe");
             WriteSample();
             Harness.AddProgram(RegistryHive.CurrentUser, "tool", "DisplayName", "No Publisher Tool", "UninstallString", "/x.exe");
             using (MainForm form = Harness.Open("plugins"))
@@ -116,6 +116,12 @@ namespace SoftManager.Tests
                 DataListView list = Harness.Find<DataListView>(page);
                 Harness.Find<ComboBox>(page).SelectedIndex = 1;
                 Assert.Equal(new[] { "Ad Helper", "Proxy Switch", "Reader" }, list.Items.Cast<ListViewItem>().Select(i => i.Text).ToArray());
+
+                // A packed extension is a file: the shell opens its folder with the file selected.
+                Harness.Select(list, "Proxy Switch");
+                Harness.Button(page, "打开位置").PerformClick();
+                Harness.Pump(() => File.Exists(explorer));
+                Assert.Equal("/select," + Path.Combine(FirefoxExtensions, "packed@x.xpi"), File.ReadAllText(explorer).Trim().Replace('\\', '/'));
 
                 Harness.Select(list, "Reader");
                 List<string> seen = Harness.Answer("确认删除");
