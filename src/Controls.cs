@@ -263,7 +263,7 @@ namespace Welraro.SoftManager
     }
 
     /// <summary>列表为空或正在加载时覆盖在列表上的提示面板。</summary>
-    public class EmptyState : Control
+    public class EmptyState : CardPanel
     {
         private string _glyphId = "box";
         private string _title = "";
@@ -274,9 +274,6 @@ namespace Welraro.SoftManager
 
         public EmptyState()
         {
-            SetStyle(ControlStyles.UserPaint | ControlStyles.ResizeRedraw |
-                     ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true);
-            BackColor = Theme.Bg;
             _spin = new Timer();
             _spin.Interval = 40;
             _spin.Tick += delegate { _angle = (_angle + 12) % 360; Invalidate(); };
@@ -302,13 +299,9 @@ namespace Welraro.SoftManager
 
         protected override void OnPaint(PaintEventArgs e)
         {
+            // The card itself is painted by CardPanel as the background.
             Graphics g = e.Graphics;
             Theme.Quality(g);
-            g.Clear(Parent != null ? Parent.BackColor : Theme.Bg);
-            Rectangle card = new Rectangle(0, 0, Math.Max(1, Width), Math.Max(1, Height));
-            Theme.FillRound(g, card, Theme.S(10), Theme.Card);
-            Theme.StrokeRound(g, card, Theme.S(10), Theme.Border, 1f);
-
             int d = Theme.S(64);
             int top = Math.Max(Theme.S(12), Height / 2 - Theme.S(72));
             RectangleF circle = new RectangleF((Width - d) / 2f, top, d, d);
