@@ -55,6 +55,9 @@ public class ProgressDialog : DialogBase
 			Invalidate(new Rectangle(Theme.S(26), Theme.S(118), Theme.S(588), Theme.S(30)));
 		};
 		_timer.Enabled = true;
+		// With the handle made here, on the UI thread, a worker's calls are posted even before
+		// ShowDialog runs.
+		CreateHandle();
 	}
 
 	public void SetSubtitle(string text)

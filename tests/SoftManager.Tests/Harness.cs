@@ -101,12 +101,28 @@ namespace SoftManager.Tests
 
         public static MainForm Open(string page)
         {
-            MainForm form = new MainForm(page);
+            MainForm form = new Window(page);
             form.Show();
-            // Both scans report back through the window, so it must outlive them.
             Pump(() => form.Programs.IsLoaded && form.Apps.IsLoaded);
             Application.DoEvents();
             return form;
+        }
+
+        /// <summary>
+        /// The main window that waits for its program and app-package scans before it is disposed:
+        /// they report back through it, also when an action has started them again.
+        /// </summary>
+        private class Window : MainForm
+        {
+            public Window(string page) : base(page)
+            {
+            }
+
+            protected override void Dispose(bool disposing)
+            {
+                if (disposing) Pump(() => !Programs.IsLoading && !Apps.IsLoading);
+                base.Dispose(disposing);
+            }
         }
 
         public static IEnumerable<Control> All(Control parent)
