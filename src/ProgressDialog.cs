@@ -52,7 +52,7 @@ public class ProgressDialog : DialogBase
 			// The phase wraps from 1 back to 0. At 0.018 per tick, one sweep takes about 56 ticks,
 			// roughly 1.8 s.
 			_phase = (_phase + 0.018f) % 1f;
-			Invalidate(new Rectangle(Theme.S(26), Theme.S(118), Theme.S(588), Theme.S(30)));
+			Invalidate(new Rectangle(Theme.S(26), Theme.S(104), Theme.S(588), Theme.S(14)));
 		};
 		_timer.Enabled = true;
 		// With the handle made here, on the UI thread, a worker's calls are posted even before
