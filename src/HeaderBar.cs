@@ -160,7 +160,7 @@ namespace Welraro.SoftManager
                 }
             }
 
-            using (Pen line = new Pen(Color.FromArgb(255, 255, 255, 26))) g.DrawLine(line, 0, Height - 1, Width, Height - 1);
+            using (Pen line = new Pen(Color.FromArgb(26, 255, 255, 255))) g.DrawLine(line, 0, Height - 1, Width, Height - 1);
         }
     }
 }

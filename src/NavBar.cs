@@ -168,7 +168,7 @@ namespace Welraro.SoftManager
                     // 白底圆角卡片 + 阴影 + 描边
                     Theme.Shadow(g, r, Theme.S(9), Theme.S(3), 16);
                     Theme.FillRound(g, r, Theme.S(9), Theme.White);
-                    Theme.StrokeRound(g, r, Theme.S(9), Color.FromArgb(22, 154, 142, 30), 1f);
+                    Theme.StrokeRound(g, r, Theme.S(9), Color.FromArgb(30, 22, 154, 142), 1f);
                     // 左侧指示条
                     using (SolidBrush b = new SolidBrush(Theme.Accent))
                         g.FillRectangle(b, r.X, r.Y + Theme.S(10), Theme.S(3), r.Height - Theme.S(20));
