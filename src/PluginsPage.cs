@@ -408,8 +408,9 @@ namespace Welraro.SoftManager
                     else
                     {
                         System.Diagnostics.Process.Start("regedit.exe");
-                        // The hint always prefixes HKEY_LOCAL_MACHINE to SubKey.
-                        AppDialog.Info(this, "注册表位置", "已打开注册表编辑器，请定位到：\r\n\r\nHKEY_LOCAL_MACHINE\\" + entry.SubKey);
+                        // The hint names the entry's own hive before SubKey.
+                        string hive = entry.Hive == "HKCU" ? "HKEY_CURRENT_USER\\" : "HKEY_LOCAL_MACHINE\\";
+                        AppDialog.Info(this, "注册表位置", "已打开注册表编辑器，请定位到：\r\n\r\n" + hive + entry.SubKey);
                     }
                 }
                 else if (!string.IsNullOrEmpty(entry.Location))

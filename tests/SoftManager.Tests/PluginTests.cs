@@ -123,8 +123,16 @@ namespace SoftManager.Tests
                 Harness.Pump(() => File.Exists(explorer));
                 Assert.Equal("/select," + Path.Combine(FirefoxExtensions, "packed@x.xpi"), File.ReadAllText(explorer).Trim().Replace('\\', '/'));
 
+                // A toolbar of the current user is looked for in its own hive.
+                Harness.Find<ComboBox>(page).SelectedIndex = 3;
+                Harness.Select(list, "SearchBar");
+                List<string> seen = Harness.Answer("知道了");
+                Harness.Button(page, "打开位置").PerformClick();
+                Assert.Equal("注册表位置|已打开注册表编辑器，请定位到：\r\n\r\nHKEY_CURRENT_USER\\SOFTWARE\\Microsoft\\Internet Explorer\\Toolbar", seen.Single());
+
+                Harness.Find<ComboBox>(page).SelectedIndex = 1;
                 Harness.Select(list, "Reader");
-                List<string> seen = Harness.Answer("确认删除");
+                seen = Harness.Answer("确认删除");
                 Harness.Button(page, "删除插件").PerformClick();
                 Harness.Pump(() => seen.Count == 1 && list.Items.Count == 2);
                 Assert.False(Directory.Exists(Path.Combine(FirefoxExtensions, "unpacked@x")));
