@@ -85,7 +85,10 @@ namespace Welraro.SoftManager
                 {
                     foreach (string dir in (Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator))
                     {
-                        if (dir.Length > 0 && File.Exists(Path.Combine(dir, exe))) return Path.Combine(dir, exe);
+                        if (dir.Length == 0) continue;
+                        if (File.Exists(Path.Combine(dir, exe))) return Path.Combine(dir, exe);
+                        // As the Windows shell does, a bare name without an extension is also tried with ".exe".
+                        if (!Path.HasExtension(exe) && File.Exists(Path.Combine(dir, exe + ".exe"))) return Path.Combine(dir, exe + ".exe");
                     }
                 }
             }

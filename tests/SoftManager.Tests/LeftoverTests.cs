@@ -159,6 +159,8 @@ namespace SoftManager.Tests
             string desktop = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
             Harness.SetValue(RegistryHive.CurrentUser, Harness.RunPath, "Ghost", "\"" + scratch + "/gone/ghost.exe\" --tray");
             Harness.SetValue(RegistryHive.CurrentUser, Harness.RunPath, "Shell", "/bin/sh");
+            // A bare program name is found on PATH as the Windows shell finds it, with ".exe".
+            Harness.SetValue(RegistryHive.CurrentUser, Harness.RunPath, "Script", "powershell -File x.ps1");
             Harness.AddProgram(RegistryHive.CurrentUser, "orphan", "DisplayName", "Orphan", "InstallLocation", scratch + "/gone", "UninstallString", "x");
             Harness.AddProgram(RegistryHive.CurrentUser, "alive", "DisplayName", "Alive", "InstallLocation", scratch, "UninstallString", "x");
             Shortcut(Path.Combine(desktop, "Broken.lnk"), scratch + "/gone/app.exe");
@@ -179,7 +181,7 @@ namespace SoftManager.Tests
                 Harness.Pump(() => Harness.Button(form.ActivePage, "开始扫描").Enabled);
                 Assert.Empty(list.Items);
             }
-            Assert.Equal(new[] { "Shell" }, StartupRepository.Scan().Select(s => s.Name).ToArray());
+            Assert.Equal(new[] { "Script", "Shell" }, StartupRepository.Scan().Select(s => s.Name).OrderBy(n => n).ToArray());
             Assert.False(File.Exists(Path.Combine(desktop, "Broken.lnk")));
             Assert.True(File.Exists(Path.Combine(desktop, "Fine.lnk")));
             Assert.False(Harness.KeyExists(RegistryHive.CurrentUser, Harness.UninstallPath + @"\orphan"));
