@@ -222,14 +222,15 @@ public class AppxRepository
     public static bool RemoveProvisioned(AppxEntry entry, out string message)
     {
         message = "";
-        // The trailing * makes -like match every provisioned package whose name starts with Name.
-        string name = entry.Name.Replace("'", "''") + "*";
+        // The trailing _* makes -like match the provisioned packages of exactly this Name, whatever
+        // their version, and not others whose names merely start with it.
+        string name = entry.Name.Replace("'", "''") + "_*";
         StringBuilder b = new StringBuilder();
-        b.AppendLine("$ErrorActionPreference = 'SilentlyContinue'");
-        b.AppendLine("Get-AppxProvisionedPackage -Online | Where-Object { $_.PackageName -like '" + name + "' } | Remove-AppxProvisionedPackage -Online");
-        // Errors are silenced, so this marker is printed whenever the script reaches its end. That
-        // includes the case where nothing matched or nothing was removed.
-        b.AppendLine("'RESULT:DONE'");
+        b.AppendLine("$ErrorActionPreference = 'Stop'");
+        b.AppendLine("$found = @(Get-AppxProvisionedPackage -Online | Where-Object { $_.PackageName -like '" + name + "' })");
+        // A failed removal stops the script, and nothing matched prints nothing, so this marker
+        // is printed only when every matching package was removed.
+        b.AppendLine("if ($found.Count -gt 0) { $found | Remove-AppxProvisionedPackage -Online -ErrorAction Stop; 'RESULT:DONE' }");
         string tmp = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "welraro_appx_provision.ps1");
         System.IO.File.WriteAllText(tmp, b.ToString(), new System.Text.UTF8Encoding(false));
         int code;
@@ -493,7 +494,8 @@ public class CleanupPage : PageBase
                 _empty.Visible = _items.Count == 0;
                 if (error != null) { _empty.Title = "扫描失败"; _empty.Subtitle = error; }
                 else if (_items.Count == 0) { _empty.Title = "没有发现残留"; _empty.Subtitle = "系统比较干净，无需清理。"; }
-                SetStatus("扫描完成", "发现 " + _items.Count + " 项", Theme.Success);
+                if (error != null) SetStatus("扫描失败", error, Theme.Danger);
+                else SetStatus("扫描完成", "发现 " + _items.Count + " 项", Theme.Success);
                 Host.UpdateNavCount("cleanup", _items.Count);
             });
         });

@@ -76,12 +76,18 @@ namespace SoftManager.Tests
         public void RemoveProvisionedDropsOnlyTheProvisionedCopy()
         {
             string list = WriteList(Harness.Reset());
+            // A package whose name starts with the calculator's name keeps its provisioned copy.
+            string longer = "Microsoft.WindowsCalculatorPlus_1.0.0.0_x64__8wekyb3d8bbwe";
+            File.AppendAllLines(list, new[] { longer + "\tCN=Contoso\t\tprovisioned" });
             string message;
             Assert.True(AppxRepository.RemoveProvisioned(Entry(Calculator), out message));
             Assert.Equal("已移除预装包，新用户登录后不会再自动安装该应用。", message);
             string line = File.ReadAllLines(list).Single(l => l.StartsWith(Calculator));
             Assert.DoesNotContain("provisioned", line);
+            Assert.EndsWith("provisioned", File.ReadAllLines(list).Single(l => l.StartsWith(longer)));
             Assert.Contains(AppxRepository.Scan(), a => a.FullName == Calculator);
+            // With no provisioned copy left, nothing is removed and that is no success.
+            Assert.False(AppxRepository.RemoveProvisioned(Entry(Calculator), out message));
         }
     }
 }
