@@ -16,6 +16,8 @@ namespace Welraro.SoftManager
 		// 写回所需的来源字段
 		public bool IsRegistry;
 		public string Hive = "";
+		/// <summary>The registry view the value was found in; Default for the other sources.</summary>
+		public Microsoft.Win32.RegistryView View;
 		public string KeyPath = "";
 		public string ValueName = "";
 		public string FilePath = "";

@@ -84,6 +84,7 @@ namespace Welraro.SoftManager
                         entry.IsRegistry = true;
                         entry.Enabled = true;
                         entry.Hive = hive == RegistryHive.LocalMachine ? "HKLM" : "HKCU";
+                        entry.View = view;
                         entry.KeyPath = path;
                         entry.ValueName = valueName;
                         // The view is part of the Id, so the same value in both views gives
@@ -197,7 +198,7 @@ namespace Welraro.SoftManager
 
         /// <summary>
         /// Field order is fixed: name, source, hive, key path, value name, command, original file,
-        /// backup file. The readers index by position.
+        /// backup file, registry view. The readers index by position.
         /// </summary>
         private static string Encode(string[] fields)
         {
@@ -230,7 +231,7 @@ namespace Welraro.SoftManager
                 if (entry.IsRegistry)
                 {
                     RegistryHive hive = entry.Hive == "HKLM" ? RegistryHive.LocalMachine : RegistryHive.CurrentUser;
-                    using (RegistryKey baseKey = RegistryKey.OpenBaseKey(hive, RegistryView.Default))
+                    using (RegistryKey baseKey = RegistryKey.OpenBaseKey(hive, entry.View))
                     using (RegistryKey key = baseKey.OpenSubKey(entry.KeyPath, true))
                     {
                         if (key == null) { error = "找不到启动项所在的注册表键。"; return false; }
@@ -250,7 +251,7 @@ namespace Welraro.SoftManager
                 string[] fields = new string[]
                 {
                     entry.Name, source, entry.Hive, entry.KeyPath, entry.ValueName,
-                    entry.Command, entry.FilePath, backup
+                    entry.Command, entry.FilePath, backup, ((int)entry.View).ToString()
                 };
                 // CreateSubKey opens the backup key or creates it on first use.
                 using (RegistryKey key = Registry.CurrentUser.CreateSubKey(DisabledKeyPath))
@@ -303,7 +304,10 @@ namespace Welraro.SoftManager
                 else
                 {
                     RegistryHive hive = fields[2] == "HKLM" ? RegistryHive.LocalMachine : RegistryHive.CurrentUser;
-                    using (RegistryKey baseKey = RegistryKey.OpenBaseKey(hive, RegistryView.Default))
+                    // Records written before the view was stored have 8 fields and use the default
+                    // view.
+                    RegistryView view = fields.Length > 8 ? (RegistryView)int.Parse(fields[8]) : RegistryView.Default;
+                    using (RegistryKey baseKey = RegistryKey.OpenBaseKey(hive, view))
                     using (RegistryKey key = baseKey.CreateSubKey(fields[3]))
                     {
                         key.SetValue(fields[4], fields[5], RegistryValueKind.String);
@@ -354,7 +358,7 @@ namespace Welraro.SoftManager
                 else if (entry.IsRegistry)
                 {
                     RegistryHive hive = entry.Hive == "HKLM" ? RegistryHive.LocalMachine : RegistryHive.CurrentUser;
-                    using (RegistryKey baseKey = RegistryKey.OpenBaseKey(hive, RegistryView.Default))
+                    using (RegistryKey baseKey = RegistryKey.OpenBaseKey(hive, entry.View))
                     using (RegistryKey key = baseKey.OpenSubKey(entry.KeyPath, true))
                     {
                         if (key != null) key.DeleteValue(entry.ValueName, false);
