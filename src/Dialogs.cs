@@ -287,6 +287,13 @@ namespace Welraro.SoftManager
             base.OnMouseLeave(e);
         }
 
+        protected override void OnMouseDown(MouseEventArgs e)
+        {
+            // A press on the close button, which lies inside the drag band, must not start the
+            // window move, or the system move loop would swallow the release and the click.
+            if (!_closeRect.Contains(e.Location)) base.OnMouseDown(e);
+        }
+
         protected override void OnMouseClick(MouseEventArgs e)
         {
             base.OnMouseClick(e);

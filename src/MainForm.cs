@@ -32,6 +32,7 @@ namespace Welraro.SoftManager
         private const int WM_GETMINMAXINFO = 0x24;
         private const int CS_DROPSHADOW = 0x00020000;
         private const int HTCLIENT = 1;
+        private const int HTTRANSPARENT = -1;
 
         private readonly HeaderBar _header;
         private readonly NavBar _nav;
@@ -140,6 +141,10 @@ namespace Welraro.SoftManager
             };
 
             SetStyle(ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true);
+            // The chrome covers the whole client area, so each part that reaches a window edge
+            // passes the edge hit test on to the form, where WndProc offers the resize.
+            foreach (Control part in new Control[] { _header, _sidebar, _nav, _content, _status })
+                new EdgeHitPass(this, part);
             // Not every host sends a resize when the window is first shown, so the chrome is laid
             // out once here for the initial size.
             LayoutChrome();
@@ -327,6 +332,31 @@ namespace Welraro.SoftManager
                 return;
             }
             base.WndProc(ref m);
+        }
+
+        /// <summary>
+        /// Answers a child's hit test with HTTRANSPARENT where the form's own test finds a window
+        /// edge, so the system asks the window beneath, up to the form. The control's HandleCreated
+        /// handler keeps this object alive for as long as the control lives.
+        /// </summary>
+        private sealed class EdgeHitPass : NativeWindow
+        {
+            private readonly MainForm _form;
+
+            public EdgeHitPass(MainForm form, Control part)
+            {
+                _form = form;
+                part.HandleCreated += (sender, e) => AssignHandle(part.Handle);
+            }
+
+            protected override void WndProc(ref Message m)
+            {
+                base.WndProc(ref m);
+                if (m.Msg != WM_NCHITTEST || (int)m.Result != HTCLIENT) return;
+                Message test = Message.Create(_form.Handle, WM_NCHITTEST, m.WParam, m.LParam);
+                _form.WndProc(ref test);
+                if ((int)test.Result != HTCLIENT) m.Result = (IntPtr)HTTRANSPARENT;
+            }
         }
 
         /// <summary>
