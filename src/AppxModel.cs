@@ -604,6 +604,8 @@ namespace Welraro.SoftManager
             });
             // Returns when the progress dialog closes. The result is read only after that point.
             dialog.ShowDialog(this);
+            // A modal form is only hidden on close; the worker is done once it could close.
+            dialog.Dispose();
             // Success reloads the repository, and its Changed event then rebuilds the list.
             if (success) { AppDialog.Success(this, "操作完成", message); _repo.LoadAsync(); }
             else AppDialog.Error(this, "操作失败", message);

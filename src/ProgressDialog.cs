@@ -55,6 +55,9 @@ public class ProgressDialog : DialogBase
 			Invalidate(new Rectangle(Theme.S(26), Theme.S(104), Theme.S(588), Theme.S(14)));
 		};
 		_timer.Enabled = true;
+		// Until Complete enables the close button the worker still reports here and the timer
+		// runs, so a user close by Alt+F4 or the system menu waits for it.
+		FormClosing += delegate(object sender, FormClosingEventArgs e) { if (!_completed && e.CloseReason == CloseReason.UserClosing) e.Cancel = true; };
 		// With the handle made here, on the UI thread, a worker's calls are posted even before
 		// ShowDialog runs.
 		CreateHandle();
@@ -146,9 +149,10 @@ public class ProgressDialog : DialogBase
 			// Clipping to the rounded bar hides the part of the beam outside it. The saved state
 			// is restored afterwards.
 			using (GraphicsPath clip = Theme.Round(bar, Theme.S(4))) { g.SetClip(clip); }
-			// LinearGradientBrush throws on a zero-width rectangle, so the width is floored at 2.
+			// The gradient spans the beam, so its highlight moves with it. LinearGradientBrush throws
+			// on a zero-width rectangle, so the width is floored at 2.
 			using (LinearGradientBrush brush = new LinearGradientBrush(
-				new Rectangle(bar.X, bar.Y, Math.Max(2, bar.Width), bar.Height), Theme.TealSoft, Theme.TealSoft, LinearGradientMode.Horizontal))
+				new Rectangle(lead, bar.Y, Math.Max(2, beamWidth), bar.Height), Theme.TealSoft, Theme.TealSoft, LinearGradientMode.Horizontal))
 			{
 				ColorBlend blend = new ColorBlend(3);
 				blend.Colors = new Color[] { Theme.TealSoft, Theme.Accent, Theme.TealSoft };

@@ -588,6 +588,8 @@ namespace Welraro.SoftManager
             });
 
             dialog.ShowDialog(this);
+            // A modal form is only hidden on close; the worker is done once it could close.
+            dialog.Dispose();
 
             // 收集已运行卸载程序的软件
             List<ProgramEntry> confirmed = batch.Where(delegate(BatchItem b) { return b.Result != null && b.Result.Started && !b.Result.Canceled; })
