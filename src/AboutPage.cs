@@ -161,7 +161,7 @@ namespace Welraro.SoftManager
                 " 移除系统应用可能影响 Windows 功能，请谨慎操作。", Theme.Tiny, Theme.Faint,
                 new Rectangle(0, dy + Theme.S(8), Width - Theme.S(300), Theme.S(30)));
             Theme.Text(g, "版权：示例科技有限公司 · 保留所有权利", Theme.Tiny, Theme.Faint,
-                new Rectangle(0, Height - Theme.S(72), Width, Theme.S(16)));
+                new Rectangle(Width - Theme.S(290), dy + Theme.S(8), Theme.S(290), Theme.S(16)), StringAlignment.Far);
         }
     }
 }

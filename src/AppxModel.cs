@@ -392,8 +392,9 @@ namespace Welraro.SoftManager
             // Starts a load only if none has finished or is running, so switching back to the page
             // does not query PowerShell again.
             if (!_repo.IsLoaded && !_repo.IsLoading) _repo.LoadAsync();
-            if (!_repo.IsLoaded) SetStatus("正在读取系统应用…", "调用 PowerShell…", Theme.Accent);
+            // RefreshList ends with the ready status, so the loading status is set after it.
             RefreshList(false);
+            if (!_repo.IsLoaded) SetStatus("正在读取系统应用…", "调用 PowerShell…", Theme.Accent);
             // The navigation badge counts all non-framework packages, regardless of the search
             // text or the framework checkbox.
             Host.UpdateNavCount("apps", _repo.All.Count(a => !a.IsFramework));
@@ -446,15 +447,15 @@ namespace Welraro.SoftManager
 
             int listTop = Theme.S(118);
             int detailHeight = Theme.S(78);
-            // The detail pane takes the bottom 78 scaled pixels. The list stops 10 above it but is
-            // never shorter than 80.
-            int listBottom = Height - detailHeight - Theme.S(10);
+            // The detail pane sits on the bottom 30 scaled pixels, which hold the hint. The list
+            // stops 10 above the pane but is never shorter than 80.
+            int listBottom = Height - Theme.S(30) - detailHeight - Theme.S(10);
             _list.SetBounds(0, listTop, Width, Math.Max(Theme.S(80), listBottom - listTop));
             _empty.Bounds = _list.Bounds;
             // The empty-state panel covers exactly the list area and sits above it. Its Visible
             // flag, set in RefreshList, decides which one shows.
             _empty.BringToFront();
-            _info.SetBounds(0, Height - detailHeight, Width, detailHeight);
+            _info.SetBounds(0, Height - Theme.S(30) - detailHeight, Width, detailHeight);
 
             // Reserves the combined width of the version, publisher and type columns (100 + 160 +
             // 60).

@@ -187,14 +187,14 @@ namespace Welraro.SoftManager
 
             int summaryH = Theme.S(100);
             int listTop = Theme.S(118);
-            int listBottom = Height - summaryH - Theme.S(10);
-            // The list keeps at least S(80) height even when the page is too short for the summary
-            // pane.
+            // The summary pane sits on the bottom 30, which hold the hint. The list keeps at least
+            // S(80) height even when the page is too short for the summary pane.
+            int listBottom = Height - Theme.S(30) - summaryH - Theme.S(10);
             _list.SetBounds(0, listTop, Width, Math.Max(Theme.S(80), listBottom - listTop));
             // The empty state covers exactly the list area and sits on top of it.
             _empty.Bounds = _list.Bounds;
             _empty.BringToFront();
-            _info.SetBounds(0, Height - summaryH, Width, summaryH);
+            _info.SetBounds(0, Height - Theme.S(30) - summaryH, Width, summaryH);
 
             _list.Columns[0].Width = Theme.S(250);
             _list.Columns[1].Width = Theme.S(110);
@@ -384,9 +384,10 @@ namespace Welraro.SoftManager
             string error;
             if (PluginScanner.Delete(entry, out error))
             {
-                SetStatus("已删除插件", entry.Name, Theme.Success);
-                // The deleted entry is gone after the rescan, so no selection is kept.
+                // The deleted entry is gone after the rescan, so no selection is kept. The rescan
+                // ends with its own ready status, so the success status is set after it.
                 Scan(false);
+                SetStatus("已删除插件", entry.Name, Theme.Success);
             }
             else
             {

@@ -178,15 +178,15 @@ namespace Welraro.SoftManager
 
             int infoHeight = Theme.S(78);
             int listTop = Theme.S(118);
-            int listBottom = Height - infoHeight - Theme.S(10);
-            // The list is never shorter than 80 units, even on a page too short to fit it above
-            // the info pane.
+            // The info pane sits on the bottom 30, which hold the hint. The list is never shorter
+            // than 80 units, even on a page too short to fit it above the info pane.
+            int listBottom = Height - Theme.S(30) - infoHeight - Theme.S(10);
             _list.SetBounds(0, listTop, Width, Math.Max(Theme.S(80), listBottom - listTop));
             _empty.Bounds = _list.Bounds;
             // The empty state covers the list exactly and sits on top, so when visible it hides
             // the rows.
             _empty.BringToFront();
-            _info.SetBounds(0, Height - infoHeight, Width, infoHeight);
+            _info.SetBounds(0, Height - Theme.S(30) - infoHeight, Width, infoHeight);
             _list.Columns[0].Width = Theme.S(250);
             // The command column takes the width left after the fixed columns, the scrollbar and a
             // 4-unit margin, with a floor of 240. At scale 1, Width 1200 and a 17 px scrollbar:
