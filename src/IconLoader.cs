@@ -69,7 +69,8 @@ namespace Welraro.SoftManager
                 if (path.EndsWith(".ico", StringComparison.OrdinalIgnoreCase))
                 {
                     using (Icon icon = new Icon(path, size, size))
-                        return Scale(icon.ToBitmap(), size);
+                    using (Bitmap bitmap = icon.ToBitmap())
+                        return Scale(bitmap, size);
                 }
                 if (index == 0)
                 {
@@ -77,7 +78,7 @@ namespace Welraro.SoftManager
                     {
                         using (Icon icon = Icon.ExtractAssociatedIcon(path))
                         {
-                            if (icon != null) return Scale(icon.ToBitmap(), size);
+                            if (icon != null) using (Bitmap bitmap = icon.ToBitmap()) return Scale(bitmap, size);
                         }
                     }
                     catch { }
@@ -95,13 +96,15 @@ namespace Welraro.SoftManager
                         try
                         {
                             using (Icon icon = Icon.FromHandle(handle))
-                                return Scale(icon.ToBitmap(), size);
+                            using (Bitmap bitmap = icon.ToBitmap())
+                                return Scale(bitmap, size);
                         }
                         finally
                         {
-                            // Icon.FromHandle does not take ownership of the handle. It is
+                            // Icon.FromHandle does not take ownership of the handles. Both are
                             // destroyed here, after ToBitmap has copied the pixels.
-                            DestroyIcon(handle);
+                            DestroyIcon(large[0]);
+                            DestroyIcon(small[0]);
                         }
                     }
                 }

@@ -154,8 +154,9 @@ namespace Welraro.SoftManager
         }
 
         /// <summary>
-        /// Picks the manifest in the highest-versioned subfolder. A folder name that isn't a
-        /// version counts as 0.0, so any parsable version beats it; among equal versions the first
+        /// Picks the manifest in the highest-versioned subfolder, read from the folder name up to
+        /// its first underscore (Chromium names them like 1.2.3_0). One that isn't a version counts
+        /// as 0.0, so any parsable version beats it; among equal versions the first
         /// folder found wins. If no subfolder has a manifest, a manifest.json directly in the
         /// extension folder is used.
         /// </summary>
@@ -170,7 +171,7 @@ namespace Welraro.SoftManager
                 string manifest = Path.Combine(v, "manifest.json");
                 if (!File.Exists(manifest)) continue;
                 Version parsed;
-                if (!Version.TryParse(Path.GetFileName(v), out parsed)) parsed = new Version(0, 0);
+                if (!Version.TryParse(Path.GetFileName(v).Split('_')[0], out parsed)) parsed = new Version(0, 0);
                 if (bestVersion == null || parsed > bestVersion) { best = manifest; bestVersion = parsed; }
             }
             if (best != null) return best;

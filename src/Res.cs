@@ -20,10 +20,10 @@ internal static class Res
 		try
 		{
 			Assembly asm = Assembly.GetExecutingAssembly();
-			using (Stream s = asm.GetManifestResourceStream(name))
-			{
-				if (s != null) img = System.Drawing.Image.FromStream(s);
-			}
+			// GDI+ reads the stream for as long as the image lives, so it stays open with the
+			// cached image.
+			Stream s = asm.GetManifestResourceStream(name);
+			if (s != null) img = System.Drawing.Image.FromStream(s);
 		}
 		catch { }
 		Images[name] = img;

@@ -46,9 +46,10 @@ namespace Welraro.SoftManager
                 if (!string.IsNullOrEmpty(entry.QuietUninstallString) && silent)
                     return entry.QuietUninstallString;
                 // Without a product GUID no /x line can be built, so the original command runs and
-                // may show UI.
+                // may show UI; a silent request is then reported as unsupported.
                 if (silent && !string.IsNullOrEmpty(guid))
                     return "msiexec.exe /x " + guid + " /qn /norestart";
+                silentUnsupported = silent;
                 return cmd;
             }
             if (!silent) return cmd;

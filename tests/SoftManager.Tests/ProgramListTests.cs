@@ -119,7 +119,7 @@ namespace SoftManager.Tests
         [InlineData("C:\\App\\remove.exe", "", false, "C:\\App\\remove.exe", true)]
         [InlineData("C:\\App\\remove.exe", "C:\\App\\remove.exe /quiet", false, "C:\\App\\remove.exe /quiet", false)]
         [InlineData("MsiExec.exe /I{12345678-1234-1234-1234-123456789ABC}", "", true, "msiexec.exe /x {12345678-1234-1234-1234-123456789ABC} /qn /norestart", false)]
-        [InlineData("MsiExec.exe /I", "", true, "MsiExec.exe /I", false)]
+        [InlineData("MsiExec.exe /I", "", true, "MsiExec.exe /I", true)]
         public void SilentCommandsFollowTheUninstaller(string command, string quiet, bool msi, string expected, bool unsupported)
         {
             ProgramEntry entry = new ProgramEntry { UninstallString = command, QuietUninstallString = quiet, WindowsInstaller = msi };
