@@ -1,7 +1,3 @@
-using System.IO;
-using System.Security.Principal;
-using System.Windows.Forms;
-
 namespace Welraro.SoftManager
 {
     /// <summary>
