@@ -284,8 +284,8 @@ namespace Welraro.SoftManager
         private AppxInfoPane _info;
         private EmptyState _empty;
         private System.Windows.Forms.Timer _debounce;
-        private System.Windows.Forms.ContextMenuStrip _menu;
-        private System.Windows.Forms.ToolTip _tooltip;
+        private ContextMenuStrip _menu;
+        private ToolTip _tooltip;
 
         public override string NavKey { get { return "apps"; } }
         public override string PageTitle { get { return "系统应用"; } }
@@ -312,7 +312,7 @@ namespace Welraro.SoftManager
             _frames.CheckedChanged += delegate { RefreshList(true); };
             Controls.Add(_frames);
 
-            _tooltip = new System.Windows.Forms.ToolTip();
+            _tooltip = new ToolTip();
             _tooltip.SetToolTip(_frames, "框架包是其他应用运行所需的运行库，通常不建议移除。");
 
             _refresh = new FlatButton();
@@ -338,7 +338,7 @@ namespace Welraro.SoftManager
             _list.Columns.Add("版本", Theme.S(100));
             _list.Columns.Add("发布者", Theme.S(160));
             _list.Columns.Add("类型", Theme.S(60));
-            _list.IconGetter = delegate(System.Windows.Forms.ListViewItem item)
+            _list.IconGetter = delegate(ListViewItem item)
             {
                 AppxEntry entry = item.Tag as AppxEntry;
                 return entry != null ? entry.Icon : null;
@@ -350,11 +350,11 @@ namespace Welraro.SoftManager
             // menu opens. Menu actions work on the first selected row, so without this they would
             // act on a different app. A right-click on a row already selected leaves a
             // multi-selection as it is.
-            _list.MouseUp += delegate(object sender, System.Windows.Forms.MouseEventArgs e)
+            _list.MouseUp += delegate(object sender, MouseEventArgs e)
             {
-                if (e.Button == System.Windows.Forms.MouseButtons.Right)
+                if (e.Button == MouseButtons.Right)
                 {
-                    System.Windows.Forms.ListViewItem hit = _list.GetItemAt(e.X, e.Y);
+                    ListViewItem hit = _list.GetItemAt(e.X, e.Y);
                     if (hit != null && !hit.Selected) { _list.SelectedItems.Clear(); hit.Selected = true; hit.Focused = true; }
                 }
             };
@@ -403,12 +403,12 @@ namespace Welraro.SoftManager
         public override void OnRefreshRequested() { Reload(); }
         public override void FocusSearch() { _search.FocusInput(); }
 
-        private System.Windows.Forms.ContextMenuStrip BuildMenu()
+        private ContextMenuStrip BuildMenu()
         {
-            System.Windows.Forms.ContextMenuStrip menu = Ui.Menu();
+            ContextMenuStrip menu = Ui.Menu();
             menu.Items.Add(Ui.Item("移除应用", delegate { RemoveSelected(false); }));
             menu.Items.Add(Ui.Item("移除预装包…", delegate { RemoveSelected(true); }));
-            menu.Items.Add(new System.Windows.Forms.ToolStripSeparator());
+            menu.Items.Add(new ToolStripSeparator());
             menu.Items.Add(Ui.Item("复制包标识", delegate
             {
                 AppxEntry c = SingleSelected(); if (c != null) Ui.Copy(c.FullName);
@@ -511,7 +511,7 @@ namespace Welraro.SoftManager
             _list.Items.Clear();
             foreach (AppxEntry entry in _filtered)
             {
-                System.Windows.Forms.ListViewItem item = new System.Windows.Forms.ListViewItem(entry.Title);
+                ListViewItem item = new ListViewItem(entry.Title);
                 item.SubItems.Add(entry.Name);
                 item.SubItems.Add(entry.Version);
                 item.SubItems.Add(entry.PublisherText);

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 using Microsoft.Win32;
@@ -128,7 +129,7 @@ namespace Welraro.SoftManager
                         e.Publisher = "扩展 ID " + Path.GetFileName(extDir);
                         // The short list holds at most 16 permissions; the Detail text holds up to
                         // 20.
-                        e.Permissions = string.Join(", ", System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Take(permissions, 16)));
+                        e.Permissions = string.Join(", ", permissions.Take(16).ToArray());
                         e.Detail = BuildExtensionDetail(browserName, versionDir, permissions);
                         ApplyExtensionRisk(e, permissions);
                         list.Add(e);
@@ -148,7 +149,7 @@ namespace Welraro.SoftManager
             {
                 sb.Append(Environment.NewLine);
                 sb.Append("声明权限：");
-                sb.Append(string.Join("、", System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Take(permissions, 20))));
+                sb.Append(string.Join("、", permissions.Take(20).ToArray()));
             }
             return sb.ToString();
         }
@@ -271,7 +272,7 @@ namespace Welraro.SoftManager
                             e.Location = file;
                             e.DeletePath = file;
                             e.Publisher = "Firefox 扩展";
-                            e.Permissions = string.Join(", ", System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Take(permissions, 16)));
+                            e.Permissions = string.Join(", ", permissions.Take(16).ToArray());
                             e.Detail = "Firefox 扩展文件：" + file;
                             ApplyExtensionRisk(e, permissions);
                             list.Add(e);

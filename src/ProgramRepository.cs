@@ -105,7 +105,7 @@ namespace Welraro.SoftManager
             if (string.IsNullOrEmpty(text)) return false;
             // The key must be braced with 36 hex digits or hyphens inside; any other key name gets
             // no MsiExec fallback.
-            return System.Text.RegularExpressions.Regex.IsMatch(text,
+            return Regex.IsMatch(text,
                 @"^\{[0-9A-Fa-f\-]{36}\}$");
         }
 
