@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
 using System.Runtime.InteropServices;
@@ -40,7 +41,7 @@ namespace Welraro.SoftManager
         private readonly Panel _content;
         private readonly StatusBar _status;
 
-        private readonly System.Collections.Generic.Dictionary<string, PageBase> _pages = new System.Collections.Generic.Dictionary<string, PageBase>();
+        private readonly Dictionary<string, PageBase> _pages = new Dictionary<string, PageBase>();
         private PageBase _activePage;
         private readonly string _initialPage;
 
@@ -176,8 +177,8 @@ namespace Welraro.SoftManager
             // These dispatchers are set here rather than in the constructor because BeginInvoke
             // needs a window handle, which exists by the time Load runs. They are also set before
             // LoadAsync starts.
-            Programs.Dispatcher = (System.Action<System.Action>)(action => BeginInvoke(action));
-            Apps.Dispatcher = (System.Action<System.Action>)(action => BeginInvoke(action));
+            Programs.Dispatcher = action => BeginInvoke(action);
+            Apps.Dispatcher = action => BeginInvoke(action);
             Programs.LoadAsync();
             Apps.LoadAsync();
             // 启动项数量
@@ -189,7 +190,7 @@ namespace Welraro.SoftManager
                 catch { }
                 // BeginInvoke throws once the form's handle is gone, for example when the window
                 // closed during the scan; that is swallowed.
-                try { BeginInvoke((System.Action)delegate { _nav.SetCount("startup", n); }); }
+                try { BeginInvoke((Action)delegate { _nav.SetCount("startup", n); }); }
                 catch { }
             });
 
