@@ -148,8 +148,8 @@ namespace Welraro.SoftManager
 
             _detail = new ProgramDetailPane();
             _detail.UninstallClicked += delegate { UninstallSelected(_silent.Checked); };
-            _detail.FolderClicked += delegate { if (_detail.Entry != null) Welraro.Interop.Ui.OpenPath(_detail.Entry.InstallLocation); };
-            _detail.CopyClicked += delegate { if (_detail.Entry != null) Welraro.Interop.Ui.Copy(_detail.Entry.EffectiveUninstallString); };
+            _detail.FolderClicked += delegate { if (_detail.Entry != null) Ui.OpenPath(_detail.Entry.InstallLocation); };
+            _detail.CopyClicked += delegate { if (_detail.Entry != null) Ui.Copy(_detail.Entry.EffectiveUninstallString); };
             Controls.Add(_detail);
 
             _menu = BuildMenu();
@@ -192,16 +192,16 @@ namespace Welraro.SoftManager
 
         private ContextMenuStrip BuildMenu()
         {
-            ContextMenuStrip menu = Welraro.Interop.Ui.Menu();
-            menu.Items.Add(Welraro.Interop.Ui.Item("卸载", delegate { UninstallSelected(false); }));
-            menu.Items.Add(Welraro.Interop.Ui.Item("静默卸载", delegate { UninstallSelected(true); }));
+            ContextMenuStrip menu = Ui.Menu();
+            menu.Items.Add(Ui.Item("卸载", delegate { UninstallSelected(false); }));
+            menu.Items.Add(Ui.Item("静默卸载", delegate { UninstallSelected(true); }));
             menu.Items.Add(new ToolStripSeparator());
-            menu.Items.Add(Welraro.Interop.Ui.Item("打开安装目录", delegate { ProgramEntry p = SingleSelected(); if (p != null) Welraro.Interop.Ui.OpenPath(p.InstallLocation); }));
-            menu.Items.Add(Welraro.Interop.Ui.Item("复制软件名称", delegate { ProgramEntry p = SingleSelected(); if (p != null) Welraro.Interop.Ui.Copy(p.Name); }));
-            menu.Items.Add(Welraro.Interop.Ui.Item("复制卸载命令", delegate { ProgramEntry p = SingleSelected(); if (p != null) Welraro.Interop.Ui.Copy(p.EffectiveUninstallString); }));
-            menu.Items.Add(Welraro.Interop.Ui.Item("复制注册表路径", delegate { ProgramEntry p = SingleSelected(); if (p != null) Welraro.Interop.Ui.Copy(p.RegistryDisplay); }));
+            menu.Items.Add(Ui.Item("打开安装目录", delegate { ProgramEntry p = SingleSelected(); if (p != null) Ui.OpenPath(p.InstallLocation); }));
+            menu.Items.Add(Ui.Item("复制软件名称", delegate { ProgramEntry p = SingleSelected(); if (p != null) Ui.Copy(p.Name); }));
+            menu.Items.Add(Ui.Item("复制卸载命令", delegate { ProgramEntry p = SingleSelected(); if (p != null) Ui.Copy(p.EffectiveUninstallString); }));
+            menu.Items.Add(Ui.Item("复制注册表路径", delegate { ProgramEntry p = SingleSelected(); if (p != null) Ui.Copy(p.RegistryDisplay); }));
             menu.Items.Add(new ToolStripSeparator());
-            menu.Items.Add(Welraro.Interop.Ui.Item("强制移除注册表条目…", delegate { ProgramEntry p = SingleSelected(); if (p != null) ForceRemove(p); }));
+            menu.Items.Add(Ui.Item("强制移除注册表条目…", delegate { ProgramEntry p = SingleSelected(); if (p != null) ForceRemove(p); }));
             return menu;
         }
 
@@ -509,7 +509,7 @@ namespace Welraro.SoftManager
             body.AppendLine("卸载过程可能需要管理员权限，耗时取决于软件大小。");
 
             List<string> detail = runnable.Select(delegate(ProgramEntry p) { return p.Name + (p.Version.Length > 0 ? "  " + p.Version : ""); }).ToList();
-            if (!AppDialog.ConfirmList(this, silent ? "静默卸载" : "卸载软件", body.ToString(), runnable.Count > 1 ? "开始卸载" : "开始卸载", detail))
+            if (!AppDialog.ConfirmList(this, silent ? "静默卸载" : "卸载软件", body.ToString(), "开始卸载", detail))
                 return;
 
             StartBatch(runnable, silent);
@@ -688,11 +688,10 @@ namespace Welraro.SoftManager
             // 删除注册表项
             try
             {
-                Microsoft.Win32.RegistryHive hive = entry.Hive;
                 // The key is opened with the entry's own hive and registry view, so it is removed
                 // from the same 32- or 64-bit view it was read from. Passing false means a missing
                 // key raises no exception.
-                using (Microsoft.Win32.RegistryKey root = Microsoft.Win32.RegistryKey.OpenBaseKey(hive, entry.View))
+                using (Microsoft.Win32.RegistryKey root = Microsoft.Win32.RegistryKey.OpenBaseKey(entry.Hive, entry.View))
                 {
                     root.DeleteSubKeyTree(entry.SubKeyPath, false);
                 }
