@@ -118,12 +118,12 @@ namespace Welraro.SoftManager
             int pad = Theme.S(20);
             int logoSize = Theme.S(38);
             RectangleF logo = new RectangleF(pad, (Height - logoSize) / 2f, logoSize, logoSize);
-            Theme.FillRound(g, new RectangleF(logo.X - Theme.S(3), logo.Y - Theme.S(3), logo.Width + Theme.S(6), logo.Height + Theme.S(6)), Theme.S(11), Color.FromArgb(255, 255, 255));
+            Theme.FillRound(g, new RectangleF(logo.X - Theme.S(3), logo.Y - Theme.S(3), logo.Width + Theme.S(6), logo.Height + Theme.S(6)), Theme.S(11), Theme.White);
             Res.DrawLogo(g, logo);
 
             int textX = (int)logo.Right + Theme.S(12);
             Theme.Text(g, "软件管家", Theme.F(15, FontStyle.Bold), Theme.White, new Rectangle(textX, Theme.S(13), Theme.S(220), Theme.S(26)), StringAlignment.Near, StringAlignment.Center);
-            Theme.Text(g, Subtitle + "   ·   " + VersionText, Theme.F(7.5f, FontStyle.Regular), Color.FromArgb(188, 219, 213),
+            Theme.Text(g, Subtitle + "   ·   " + VersionText, Theme.Tiny, Color.FromArgb(188, 219, 213),
                 new Rectangle(textX + Theme.S(1), Theme.S(38), Theme.S(300), Theme.S(16)), StringAlignment.Near, StringAlignment.Center);
 
             // The company text is right-aligned just left of the minimize button, so it follows
@@ -148,8 +148,8 @@ namespace Welraro.SoftManager
                 }
                 using (Pen pen = new Pen(stroke, Theme.SF(1.3f)))
                 {
-                    pen.StartCap = System.Drawing.Drawing2D.LineCap.Round;
-                    pen.EndCap = System.Drawing.Drawing2D.LineCap.Round;
+                    pen.StartCap = LineCap.Round;
+                    pen.EndCap = LineCap.Round;
                     int cx = r.X + r.Width / 2, cy = r.Y + r.Height / 2, d = Theme.S(5);
                     switch (i)
                     {

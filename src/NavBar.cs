@@ -207,8 +207,8 @@ namespace Welraro.SoftManager
             int fy = Height - Theme.S(56);
             using (Pen p = new Pen(Theme.Border))
                 g.DrawLine(p, Theme.S(16), fy - Theme.S(10), Width - Theme.S(16), fy - Theme.S(10));
-            RectangleF stR = new RectangleF(Theme.S(18), fy + Theme.S(2), Theme.S(15), Theme.S(15));
-            Glyph.Draw(g, "shield", stR, _admin ? Theme.Success : Theme.Faint, Theme.SF(1.6f));
+            RectangleF shieldRect = new RectangleF(Theme.S(18), fy + Theme.S(2), Theme.S(15), Theme.S(15));
+            Glyph.Draw(g, "shield", shieldRect, _admin ? Theme.Success : Theme.Faint, Theme.SF(1.6f));
             Theme.Text(g, _admin ? "管理员模式" : "普通权限", Theme.Small,
                        _admin ? Theme.Success : Theme.Faint,
                        new Rectangle(Theme.S(39), fy, Width - Theme.S(60), Theme.S(20)),

@@ -196,9 +196,8 @@ public class AppxRepository
         b.AppendLine("    'RESULT:OK-USER'");
         b.AppendLine("  } catch { 'RESULT:FAIL ' + $_.Exception.Message }");
         b.AppendLine("}");
-        string script = b.ToString();
         string tmp = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "welraro_appx_remove.ps1");
-        System.IO.File.WriteAllText(tmp, script, new System.Text.UTF8Encoding(false));
+        System.IO.File.WriteAllText(tmp, b.ToString(), new System.Text.UTF8Encoding(false));
         int code;
         string output = Ps.RunFile(tmp, 300000, out code);
         try { System.IO.File.Delete(tmp); } catch { }

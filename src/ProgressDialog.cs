@@ -167,8 +167,8 @@ public class ProgressDialog : DialogBase
 		Theme.Text(g, _status, Theme.Small, statusColor, new Rectangle(Theme.S(26), Theme.S(126), Theme.S(588), Theme.S(26)));
 		Theme.Text(g, "运行日志", Theme.SmallBold, Theme.Faint, new Rectangle(Theme.S(26), Theme.S(148), Theme.S(200), Theme.S(16)));
 
-		Rectangle logrim = new Rectangle(Theme.S(26), Theme.S(166), Theme.S(588), Theme.S(198));
-		Theme.StrokeRound(g, logrim, Theme.S(7), Theme.Border);
+		Rectangle logFrame = new Rectangle(Theme.S(26), Theme.S(166), Theme.S(588), Theme.S(198));
+		Theme.StrokeRound(g, logFrame, Theme.S(7), Theme.Border);
 	}
 }
 }
