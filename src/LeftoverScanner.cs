@@ -80,17 +80,17 @@ namespace Welraro.SoftManager
             // A name that is not a plain file name (for example one holding \ or :) is not looked
             // for as a folder or key of its own.
             string name = program.Name;
-            if (name.Length == 0 || name.IndexOfAny(System.IO.Path.GetInvalidFileNameChars()) >= 0) return list;
+            if (name.Length == 0 || name.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0) return list;
             foreach (string root in new[] { Sys.AppDataLocal, Sys.AppDataRoaming })
             {
                 if (string.IsNullOrEmpty(root)) continue;
-                string folder = System.IO.Path.Combine(root, name);
+                string folder = Path.Combine(root, name);
                 if (Directory.Exists(folder) && IsSafePath(folder))
                     list.Add(new LeftoverItem { Kind = LeftoverKind.Folder, Title = name, Path = folder, Detail = "应用数据目录" });
             }
 
             List<string> keys = new List<string> { @"Software\" + name };
-            if (program.Publisher.Length > 0 && program.Publisher.IndexOfAny(System.IO.Path.GetInvalidFileNameChars()) < 0)
+            if (program.Publisher.Length > 0 && program.Publisher.IndexOfAny(Path.GetInvalidFileNameChars()) < 0)
                 keys.Add(@"Software\" + program.Publisher + @"\" + name);
             foreach (string key in keys)
             {
@@ -101,7 +101,7 @@ namespace Welraro.SoftManager
 
             if (!string.IsNullOrEmpty(location))
             {
-                string prefix = location.TrimEnd('\\', '/') + System.IO.Path.DirectorySeparatorChar;
+                string prefix = location.TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
                 foreach (StartupEntry entry in StartupRepository.Scan())
                 {
                     string exe = Sys.CommandExe(entry.Command);
@@ -113,7 +113,7 @@ namespace Welraro.SoftManager
             string desktop = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
             if (!string.IsNullOrEmpty(desktop))
             {
-                string shortcut = System.IO.Path.Combine(desktop, name + ".lnk");
+                string shortcut = Path.Combine(desktop, name + ".lnk");
                 if (File.Exists(shortcut))
                     list.Add(new LeftoverItem { Kind = LeftoverKind.File, Title = name, Path = shortcut, Detail = "桌面快捷方式" });
             }
@@ -168,13 +168,13 @@ namespace Welraro.SoftManager
                     {
                         string target = ShortcutTarget(file);
                         if (target.Length > 0 && !File.Exists(target) && !Directory.Exists(target))
-                            list.Add(new LeftoverItem { Kind = LeftoverKind.File, Title = System.IO.Path.GetFileNameWithoutExtension(file), Path = file, Detail = "快捷方式目标已不存在：" + target });
+                            list.Add(new LeftoverItem { Kind = LeftoverKind.File, Title = Path.GetFileNameWithoutExtension(file), Path = file, Detail = "快捷方式目标已不存在：" + target });
                     }
                     if (!pair.Value) continue;
                     foreach (string dir in Directory.GetDirectories(folder, "*", SearchOption.AllDirectories))
                     {
                         if (Directory.GetFileSystemEntries(dir).Length == 0)
-                            list.Add(new LeftoverItem { Kind = LeftoverKind.Folder, Title = System.IO.Path.GetFileName(dir), Path = dir, Detail = "空的快捷方式目录" });
+                            list.Add(new LeftoverItem { Kind = LeftoverKind.Folder, Title = Path.GetFileName(dir), Path = dir, Detail = "空的快捷方式目录" });
                     }
                 }
                 catch (Exception ex) { Logger.Write("扫描快捷方式失败：" + folder + " " + ex.Message); }
@@ -221,15 +221,15 @@ namespace Welraro.SoftManager
         {
             if (string.IsNullOrWhiteSpace(path)) return false;
             string full;
-            try { full = System.IO.Path.GetFullPath(path).TrimEnd('\\', '/'); }
+            try { full = Path.GetFullPath(path).TrimEnd('\\', '/'); }
             catch { return false; }
-            if (full.Length == 0 || full.Length <= System.IO.Path.GetPathRoot(full).TrimEnd('\\', '/').Length) return false;
+            if (full.Length == 0 || full.Length <= Path.GetPathRoot(full).TrimEnd('\\', '/').Length) return false;
             foreach (Environment.SpecialFolder folder in ProtectedFolders)
             {
                 string special = Environment.GetFolderPath(folder).TrimEnd('\\', '/');
                 if (special.Length == 0) continue;
                 if (special.Equals(full, StringComparison.OrdinalIgnoreCase)
-                    || special.StartsWith(full + System.IO.Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) return false;
+                    || special.StartsWith(full + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) return false;
             }
             return true;
         }
